@@ -306,7 +306,7 @@ namespace BetterHammer.Grid
         private static void AddChunkLines(GridPlane plane, float sign, float normalValue, Vector2 center, int segments, float step, List<Vector3> vertices, List<Color> colors, List<int> indices)
         {
             // Flat planes get lines along both axes; a wall only along its horizontal axis.
-            int axisCount = (plane == GridPlane.Terrain || plane == GridPlane.Top || plane == GridPlane.Bottom) ? 2 : 1;
+            int axisCount = (plane == GridPlane.Terrain || plane == GridPlane.Floor || plane == GridPlane.Ceiling) ? 2 : 1;
             for (int axis = 0; axis < axisCount; axis++)
             {
                 float along = axis == 0 ? center.x : center.y;

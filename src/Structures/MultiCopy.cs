@@ -89,14 +89,15 @@ namespace BetterHammer.Structures
             var primaryDown = ZInput.GetButtonDown(PlaceButton);
             var consumed = inPlaceMode;
             var shift = BetterHammerPlugin.ShiftHeld();
+            var ctrl = BetterHammerPlugin.CtrlHeld();
             if (removeDown)
             {
                 // The press that selects a piece is not also taken by the piece mover as a
                 // removal.
                 PieceMover.BlockRemoveUntilReleased(player);
-                if (shift)
+                if (shift || ctrl)
                 {
-                    SelectConnected(player);
+                    SelectConnected(player, ctrl, shift);
                 }
                 else
                 {
@@ -107,9 +108,9 @@ namespace BetterHammer.Structures
             {
                 // RightClickConsumed is true only for the rest of this frame.
                 _rightClickFrame = Time.frameCount;
-                if (shift)
+                if (shift || ctrl)
                 {
-                    DeselectConnected(player);
+                    DeselectConnected(player, ctrl, shift);
                 }
                 else
                 {
@@ -384,8 +385,9 @@ namespace BetterHammer.Structures
             return nview != null && nview.IsValid() && player.m_buildPieces.GetPieceIndex(piece, out _, out _);
         }
 
-        // Alt+Shift+click: everything connected to the hovered piece.
-        private static void SelectConnected(Player player)
+        // Alt+Shift+click: everything connected to the hovered piece. With Ctrl, only the hovered
+        // piece's type: reached through that type, or with Shift found in the whole connected build.
+        private static void SelectConnected(Player player, bool ofType, bool wholeBuild)
         {
             var piece = player.GetHoveringPiece();
             if (piece == null)
@@ -395,7 +397,7 @@ namespace BetterHammer.Structures
             Prune();
             var added = 0;
             var skipped = 0;
-            var connected = ConnectedPieces.Find(piece, out var limited);
+            var connected = Connected(piece, ofType, wholeBuild, out var limited);
             foreach (var candidate in connected)
             {
                 // Pieces that are already selected are neither added nor counted as skipped.
@@ -417,8 +419,9 @@ namespace BetterHammer.Structures
             ReportConnected(player, skipped, limited);
         }
 
-        // Alt+Shift+right-click: the whole connected set comes back out of the selection.
-        private static void DeselectConnected(Player player)
+        // Alt+Shift+right-click: the whole connected set comes back out of the selection, or with
+        // Ctrl the hovered piece's type as in SelectConnected.
+        private static void DeselectConnected(Player player, bool ofType, bool wholeBuild)
         {
             var piece = player.GetHoveringPiece();
             if (piece == null)
@@ -427,7 +430,7 @@ namespace BetterHammer.Structures
             }
             Prune();
             var removed = 0;
-            var connected = ConnectedPieces.Find(piece, out var limited);
+            var connected = Connected(piece, ofType, wholeBuild, out var limited);
             foreach (var candidate in connected)
             {
                 // Pieces that were not selected are not counted.
@@ -442,6 +445,19 @@ namespace BetterHammer.Structures
             player.Message(MessageHud.MessageType.TopLeft, Localization.instance.Localize(
                 "$betterhammer_copy_deselected_connected", Count(removed), Count(Selected.Count)));
             ReportConnected(player, 0, limited);
+        }
+
+        private static List<Piece> Connected(Piece piece, bool ofType, bool wholeBuild, out bool limited)
+        {
+            if (!ofType)
+            {
+                return ConnectedPieces.Find(piece, out limited);
+            }
+            var type = Utils.GetPrefabName(piece.gameObject);
+            Func<Piece, bool> sameType = other => Utils.GetPrefabName(other.gameObject) == type;
+            return wholeBuild
+                ? ConnectedPieces.Find(piece, out limited).Where(sameType).ToList()
+                : ConnectedPieces.Find(piece, out limited, sameType);
         }
 
         private static void ReportConnected(Player player, int skipped, bool limited)

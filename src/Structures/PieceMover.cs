@@ -93,8 +93,8 @@ namespace BetterHammer.Structures
       }
 
       // Ctrl+Remove also works during a move; the hovered piece or group then replaces the held
-      // one.
-      if (BetterHammerPlugin.CtrlHeld() && ZInput.GetButtonDown(RemoveButton))
+      // one. With Alt as well it selects pieces of one type instead.
+      if (BetterHammerPlugin.CtrlHeld() && !BetterHammerPlugin.AltHeld() && ZInput.GetButtonDown(RemoveButton))
       {
         BlockRemoveUntilReleased(player);
         PickUp(player);

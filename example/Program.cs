@@ -1,0 +1,34 @@
+// The host: points BepInEx at a config folder, starts the game stand-in, loads the plug-ins as BepInEx's
+// chainloader does, then runs the game's frames from a script (a file, or standard input).
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+internal static class Program
+{
+    private static void Main(string[] args)
+    {
+        var config = Array.IndexOf(args, "--config");
+        Paths.ConfigPath = Path.GetFullPath(config >= 0 ? args[config + 1] : "config");
+        var script = Array.Find(args, arg => arg != "--config" && (config < 0 || arg != args[config + 1]));
+
+        var game = GameHost.Start();
+        var manager = new GameObject("BepInEx_Manager");
+        Load(manager, typeof(Jotunn.Main));
+        Load(manager, typeof(BetterHammer.BetterHammerPlugin));
+        Load(manager, typeof(PaintBrush.PaintBrushPlugin));
+
+        using TextReader input = script != null ? new StreamReader(script) : Console.In;
+        game.Run(input, Console.Out);
+    }
+
+    private static void Load(GameObject manager, Type type)
+    {
+        var metadata = (BepInPlugin)Attribute.GetCustomAttribute(type, typeof(BepInPlugin));
+        var info = new PluginInfo { Metadata = metadata };
+        Chainloader.PluginInfos[metadata.GUID] = info;
+        info.Instance = (BaseUnityPlugin)manager.AddComponent(type);
+    }
+}
