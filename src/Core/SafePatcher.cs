@@ -357,7 +357,7 @@ namespace BetterHammer.Core
         /// </summary>
         private static IEnumerable<MethodInfo> OurPatches(MethodBase original)
         {
-            Patches info = Harmony.GetPatchInfo(original);
+            HarmonyLib.Patches info = Harmony.GetPatchInfo(original);
             return info == null
                 ? Array.Empty<MethodInfo>()
                 : info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers)
@@ -488,8 +488,8 @@ namespace BetterHammer.Core
 
             // When called from Guard a patched method is still running, so the unpatch is
             // deferred. During PatchAll nothing patched is running yet, so it unpatches at once.
-            if (wasOn) ThreadingHelper.Instance.StartSyncInvoke(_harmony.UnpatchSelf);
-            else _harmony.UnpatchSelf();
+            if (wasOn) ThreadingHelper.Instance.StartSyncInvoke(() => _harmony.UnpatchAll(_harmony.Id));
+            else _harmony.UnpatchAll(_harmony.Id);
         }
 
         private static Type Outermost(Type type)
