@@ -20,8 +20,8 @@ internal static class Program
         Load(manager, typeof(BetterHammer.BetterHammerPlugin));
         Load(manager, typeof(PaintBrush.PaintBrushPlugin));
 
-        using TextReader input = script != null ? new StreamReader(script) : Console.In;
-        game.Run(input, Console.Out);
+        using TextReader input = script != null ? new StreamReader(script) : System.Console.In;
+        game.Run(input, System.Console.Out);
     }
 
     private static void Load(GameObject manager, Type type)

@@ -58,7 +58,7 @@ namespace BetterHammer
             SafePatcher.PatchAll(new Harmony(GUID), Config, Logger);
 
             var features = typeof(BetterHammerPlugin).Assembly.GetTypes()
-                .Select(type => type.GetCustomAttribute<FeatureAttribute>()?.Name).Where(SafePatcher.IsOn).Distinct();
+                .Select(type => type.GetCustomAttribute<FeatureAttribute>()?.Name).Where(name => name != null && SafePatcher.IsOn(name)).Distinct();
             Logger.LogInfo(SafePatcher.ModEnabled ? "Loaded. Features on: " + string.Join(", ", features) : "Loaded, but turned off.");
         }
 
