@@ -1,5 +1,6 @@
 // Stand-in for Unity's RectTransform and RectTransformUtility: anchors, pivot, size and anchored position,
-// with the local position and world corners worked out from them (no layout). Screen and world share one plane.
+// with the local position and world corners worked out from them (no layout). Screen and world share one plane;
+// a screen point is over a rect when the object under the pointer is inside it.
 namespace UnityEngine
 {
     public sealed class RectTransform : Transform
@@ -108,11 +109,12 @@ namespace UnityEngine
             return true;
         }
 
+        // With no layout every rect of a list sits in the same place, so the point is over the rect when the
+        // object under the pointer (EventSystem.pointerOver) lies inside it.
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
         {
-            if (rect == null || !ScreenPointToWorldPointInRectangle(rect, screenPoint, cam, out Vector3 world))
-                return false;
-            return rect.rect.Contains(rect.InverseTransformPoint(world));
+            GameObject over = EventSystems.EventSystem.current.pointerOver;
+            return rect != null && over != null && over.transform.IsChildOf(rect);
         }
     }
 }

@@ -223,6 +223,7 @@ public static class MenuCommands
 
     private static PointerEventData Pointer(GameObject target)
     {
+        EventSystem.current.pointerOver = target;
         return new PointerEventData(EventSystem.current)
         {
             button = PointerEventData.InputButton.Left,

@@ -1,5 +1,5 @@
 // Stand-in for Unity's EventSystem and pointer event data: the current event system (made on first use)
-// keeps the selected object; the drag handler interfaces are the ones UI parts implement. No raycasting.
+// keeps the selected object and what the pointer is over; the drag handler interfaces are the ones UI parts implement. No raycasting.
 namespace UnityEngine.EventSystems
 {
     public class EventSystem : MonoBehaviour
@@ -17,6 +17,9 @@ namespace UnityEngine.EventSystems
         }
 
         public GameObject currentSelectedGameObject { get; private set; }
+
+        // What the mouse pointer is over; set by the game's input, since the stand-in has no UI raycaster.
+        public GameObject pointerOver { get; set; }
 
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
 
