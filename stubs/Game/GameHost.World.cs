@@ -19,6 +19,8 @@ public partial class GameHost
         ItemDrop resin = MakeItem(holder, "Resin", "$item_resin", 50);
         ItemDrop roundLog = MakeItem(holder, "RoundLog", "$item_roundlog", 50);
         ItemDrop hammer = MakeItem(holder, "Hammer", "$item_hammer", 1);
+        ItemDrop flint = MakeItem(holder, "Flint", "$item_flint", 50);
+        ItemDrop coal = MakeItem(holder, "Coal", "$item_coal", 50);
         PieceTable table = new GameObject("_HammerPieceTable").AddComponent<PieceTable>();
         table.transform.SetParent(holder.transform, false);
         ItemDrop.SharedData tool = hammer.m_itemData.m_shared;
@@ -60,7 +62,7 @@ public partial class GameHost
 
         var scene = new GameObject("_NetScene");
         scene.SetActive(false);
-        scene.AddComponent<ZNetScene>().m_prefabs.AddRange(table.m_pieces.Concat(new[] { wood, stone, resin, roundLog, hammer }.Select(item => item.gameObject)));
+        scene.AddComponent<ZNetScene>().m_prefabs.AddRange(table.m_pieces.Concat(new[] { wood, stone, resin, roundLog, hammer, flint, coal }.Select(item => item.gameObject)));
         scene.SetActive(true);
 
         var ground = new GameObject("Ground", typeof(Heightmap)) { layer = LayerMask.NameToLayer("terrain") };

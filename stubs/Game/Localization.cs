@@ -35,6 +35,8 @@ public class Localization
         ["item_resin"] = "Resin",
         ["item_roundlog"] = "Core wood",
         ["item_hammer"] = "Hammer",
+        ["item_flint"] = "Flint",
+        ["item_coal"] = "Coal",
         ["biome_meadows"] = "Meadows",
         ["biome_blackforest"] = "Black Forest",
         ["menu_none"] = "None",

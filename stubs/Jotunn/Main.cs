@@ -1,6 +1,6 @@
 // Stand-in for Jotunn's own plug-in: patches the build menu's usage list so custom piece categories
-// show as tags, and adds the script command `modpiece PREFAB NEWNAME MODNAME` (another mod adding a
-// piece through Jotunn).
+// show as tags, and adds the script command `modpiece PREFAB NEWNAME MODNAME [ITEM N ...]` (another mod
+// adding a piece through Jotunn, with its own recipe when items are given).
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -29,11 +29,11 @@ namespace Jotunn
 
         private void AddModPiece(string[] args, TextWriter output)
         {
-            GameObject original = args.Length == 3 && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(args[0]) : null;
+            GameObject original = args.Length >= 3 && args.Length % 2 == 1 && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(args[0]) : null;
             Player player = Player.m_localPlayer;
             if (original == null || player == null || player.m_buildPieces == null)
             {
-                Logger.LogWarning("modpiece: no such prefab, or no player with a hammer (modpiece PREFAB NEWNAME MODNAME)");
+                Logger.LogWarning("modpiece: no such prefab, or no player with a hammer (modpiece PREFAB NEWNAME MODNAME [ITEM N ...])");
                 return;
             }
 
@@ -45,6 +45,14 @@ namespace Jotunn
             }
             GameObject prefab = Instantiate(original, Vector3.zero, Quaternion.identity, _prefabHolder.transform);
             prefab.name = args[1];
+            if (args.Length > 3)
+            {
+                prefab.GetComponent<Piece>().m_resources = Enumerable.Range(0, (args.Length - 3) / 2).Select(i => new Piece.Requirement
+                {
+                    m_resItem = ZNetScene.instance.GetPrefab(args[3 + 2 * i]).GetComponent<ItemDrop>(),
+                    m_amount = int.Parse(args[4 + 2 * i]),
+                }).ToArray();
+            }
 
             PieceManager.Instance.AddPiece(new CustomPiece(prefab, new BepInPlugin("mod." + args[2].ToLowerInvariant(), args[2], "1.0.0")));
             ZNetScene.instance.AddPrefab(prefab);
