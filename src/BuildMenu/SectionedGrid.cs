@@ -306,7 +306,7 @@ internal sealed class SectionedGrid
     return false;
   }
 
-  internal void Rearranged() { Rebuild(); }
+  internal void Rearranged() { Rebuild(); ShowCounts(); }
 
   // Counts are only shown while the tag list is visible.
   internal void ShowCounts()
