@@ -105,6 +105,7 @@ public partial class BuildUi : MonoBehaviour
         m_currentPieceList = index;
         m_tabHandler.m_selected = index;
         IPieceList list = m_pieceLists[index];
+        list.UpdateAvailableTags(m_currentBuildTool);
         bool known = false;
         for (int i = 0; i < list.TagCount; i++)
         {
@@ -190,6 +191,11 @@ public partial class BuildUi : MonoBehaviour
         }
         foreach (Piece piece in m_pieces)
         {
+            // The special piece has its own button.
+            if (piece.m_repairPiece)
+            {
+                continue;
+            }
             BuildUiPieceButton button;
             if (m_pieceButtonPool.Count > 0)
             {

@@ -9,6 +9,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using static System.FormattableString;
 
 public static class MenuCommands
 {
@@ -37,7 +38,9 @@ public static class MenuCommands
             "search" => Done(() => ui.SearchField.text = rest),
             "hover" => Hover(PieceButton(ui, rest, null), rest),
             "select" => Click(PieceButton(ui, rest, null)?.gameObject, "piece " + rest),
-            "click" => Click(ButtonWithText(ui.transform, rest), "button " + rest),
+            // `click section TITLE` looks only at the piece area's headers.
+            "click" => Click(rest.StartsWith("section ", StringComparison.OrdinalIgnoreCase)
+                ? ButtonWithText(ui.m_pieceScrollRect.content, rest.Substring(8)) : ButtonWithText(ui.transform, rest), "button " + rest),
             "favorite" => Favorite(ui, args.Skip(1).ToArray()),
             "newtag" => NewTag(ui, rest),
             "drag" => Drag(ui, rest),
@@ -258,11 +261,13 @@ public static class MenuCommands
         return Same(name, piece.gameObject.name) || Same(name, Localization.instance.Localize(piece.m_name));
     }
 
-    // The first active Button whose text (its own or a child's) starts with the given text.
+    // The first active Button whose text (its own or a child's) starts with the given text, else
+    // one without text of that name.
     private static GameObject ButtonWithText(Transform root, string text)
     {
-        return Active(root).Select(t => t.gameObject)
-            .FirstOrDefault(o => o.GetComponent<Button>() != null && text.Length > 0 && TextOf(o).StartsWith(text, StringComparison.OrdinalIgnoreCase));
+        List<GameObject> buttons = Active(root).Select(t => t.gameObject).Where(o => o.GetComponent<Button>() != null && text.Length > 0).ToList();
+        return buttons.FirstOrDefault(o => TextOf(o).StartsWith(text, StringComparison.OrdinalIgnoreCase))
+            ?? buttons.FirstOrDefault(o => TextOf(o).Length == 0 && Same(text, o.name));
     }
 
     // The object's own text or its first active child's, without rich text tags.
@@ -309,9 +314,15 @@ public static class MenuCommands
             output.WriteLine("menu tags:");
             ShowArea(ui, ui.m_tagListScrollContent, 1, output);
         }
-        output.WriteLine("menu search: \"" + ui.SearchField.text + "\"");
+        // Buttons without text inside the search field by name.
+        string searchButtons = string.Concat(Active(ui.SearchField.transform).Where(t => t.GetComponent<Button>() != null).Select(t => " [" + t.name + "]"));
+        output.WriteLine("menu search: \"" + ui.SearchField.text + "\"" + searchButtons);
         output.WriteLine("menu pieces:");
         ShowArea(ui, ui.m_pieceScrollRect.content, 1, output);
+        IEnumerable<Transform> grids = new[] { ui.m_pieceScrollRect.content }.Concat(Active(ui.m_pieceScrollRect.content));
+        List<string> cells = grids.Select(t => t.GetComponent<GridLayoutGroup>()).Where(grid => grid != null)
+            .Select(grid => Invariant($"{grid.cellSize.x:0.#}x{grid.cellSize.y:0.#}")).Distinct().ToList();
+        output.WriteLine("menu cells: " + string.Join(" ", cells));
         HashSet<Transform> shown = new HashSet<Transform> { ui.m_tabHandler.m_tabs[0].transform.parent, ui.m_tagListContainer, ui.m_pieceScrollRect.content };
         List<string> controls = Active(ui.transform)
             .Where(t => t.GetComponent<Button>() != null && TextOf(t.gameObject).Length > 0 && !Under(t, shown))
