@@ -187,7 +187,7 @@ show pieces
         }
 
         [Fact]
-        public void Undo_KeepsTheHistoryLimit_BlockedAwayFromTheWorkbench()
+        public void Undo_KeepsTheHistoryLimit_BlockedAwayFromTheWorkbenchOrTooFar()
         {
             var output = Host.Run(@"
 give Wood 50
@@ -206,6 +206,8 @@ button Attack
 frames 10
 move 30 0 0
 press LeftControl+Z
+move 300 0 0
+press LeftControl+Z
 move 0 0 0
 press LeftControl+Z
 press LeftControl+Z
@@ -214,6 +216,7 @@ show pieces
 ", Config("[Building]\nUndo History = 2\n"));
 
             Assert.Contains("> move 30 0 0\n> press LeftControl+Z\nmessage center: A piece can't be removed here\n", output);
+            Assert.Contains("> move 300 0 0\n> press LeftControl+Z\nmessage center: A piece is too far away\n", output);
             Assert.Equal(3, output.Split("message: Undid building 1 pieces").Length);
             Assert.Contains("message: Nothing to undo", output);
             Assert.Contains("pieces: 2\n  piece_workbench -4.00 0.00 0.00 yaw 0\n  wood_floor 0.00 0.00 4.00 yaw 0\n", output);

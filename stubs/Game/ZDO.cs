@@ -65,6 +65,10 @@ public class ZDO
 
     public void SetRotation(Quaternion rotation) => m_rotation = rotation;
 
+    public Vector3 GetPosition() => m_position;
+
+    public Quaternion GetRotation() => m_rotation;
+
     public void Set(int hash, float value) => ZDOExtraData.Set(m_uid, hash, value);
 
     public void Set(int hash, Vector3 value) => ZDOExtraData.Set(m_uid, hash, value);
@@ -114,6 +118,8 @@ public class ZDOMan
     }
 
     public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
+
+    internal List<ZDO> All() => new List<ZDO>(m_objectsByID.Values);
 
     public void DestroyZDO(ZDO zdo)
     {

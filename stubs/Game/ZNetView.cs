@@ -1,5 +1,6 @@
 // Stand-in for the game's ZNetView (an object's link to its ZDO) and ZNetScene (the prefabs by name and
-// the live networked objects by ZDO id).
+// the live networked objects by ZDO id; pieces far from the player are unloaded and made again from their
+// ZDO when the player comes near).
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -69,6 +70,8 @@ public class ZNetView : MonoBehaviour
 
 public class ZNetScene : MonoBehaviour
 {
+    private const float ActiveRange = 128f;
+
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
@@ -82,6 +85,41 @@ public class ZNetScene : MonoBehaviour
         {
             m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
         }
+    }
+
+    private void Update()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null)
+        {
+            return;
+        }
+        foreach (ZNetView view in Instances())
+        {
+            if (view.GetComponent<Piece>() != null && !Near(view.GetZDO(), player))
+            {
+                m_instances.Remove(view.GetZDO().m_uid);
+                view.ResetZDO();
+                Object.Destroy(view.gameObject);
+            }
+        }
+        foreach (ZDO zdo in ZDOMan.instance.All())
+        {
+            GameObject prefab = GetPrefab(zdo.GetPrefab());
+            if (prefab != null && prefab.GetComponent<Piece>() != null && !m_instances.ContainsKey(zdo.m_uid) && Near(zdo, player))
+            {
+                ZNetView.m_useInitZDO = true;
+                ZNetView.m_initZDO = zdo;
+                Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
+                ZNetView.m_useInitZDO = false;
+            }
+        }
+    }
+
+    private static bool Near(ZDO zdo, Player player)
+    {
+        Vector3 offset = zdo.GetPosition() - player.transform.position;
+        return new Vector2(offset.x, offset.z).magnitude <= ActiveRange;
     }
 
     public void AddPrefab(GameObject prefab)

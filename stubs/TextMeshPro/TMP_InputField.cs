@@ -1,5 +1,5 @@
-// Stand-in for TextMeshPro's input field: setting a different text fires onValueChanged; focus is a flag set by
-// ActivateInputField and cleared by DeactivateInputField. No typing or caret.
+// Stand-in for TextMeshPro's input field: setting a different text fires onValueChanged; focus is a flag that
+// DeactivateInputField clears; nothing here types into the field, so it never gains focus. No caret.
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
@@ -28,8 +28,6 @@ namespace TMPro
                 onValueChanged.Invoke(value);
             }
         }
-
-        public void ActivateInputField() => isFocused = true;
 
         public void DeactivateInputField(bool clearSelection = false) => isFocused = false;
     }

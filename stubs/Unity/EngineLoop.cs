@@ -31,8 +31,6 @@ namespace UnityEngine
 
         public static void SetScroll(float delta) => Input.PendingScroll = delta;
 
-        public static void SetMousePosition(Vector3 position) => Input.mousePosition = position;
-
         public static void DefineLayer(int index, string name) => LayerMask.Names[index] = name;
 
         private static void Run(MonoBehaviour behaviour, string method)
@@ -83,14 +81,11 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> Before = new HashSet<KeyCode>();
 
         public static Vector2 mouseScrollDelta { get; private set; }
-        public static Vector3 mousePosition { get; internal set; }
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Held.Contains(key) && !Before.Contains(key);
         public static bool GetKeyUp(KeyCode key) => !Held.Contains(key) && Before.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         internal static void Advance()
         {

@@ -39,8 +39,6 @@ namespace UnityEngine
                 RecalculateBounds();
         }
 
-        public int[] GetIndices(int submesh) => (int[])_indices[submesh].Clone();
-
         public void RecalculateBounds()
         {
             if (_vertices.Length == 0)

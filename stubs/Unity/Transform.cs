@@ -28,12 +28,6 @@ namespace UnityEngine
             set => SetLocalPosition(value);
         }
 
-        public Quaternion localRotation
-        {
-            get => _localRotation;
-            set => _localRotation = value;
-        }
-
         public Vector3 localScale
         {
             get => _localScale;

@@ -13,8 +13,6 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction call) => _calls.Add(call);
 
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
-
         public void Invoke()
         {
             foreach (UnityAction call in _calls.ToArray())
@@ -27,8 +25,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => _calls.Add(call);
-
-        public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
 
         public void Invoke(T0 arg0)
         {
