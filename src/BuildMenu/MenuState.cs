@@ -29,25 +29,10 @@ internal static class MenuState
 	}
 
 	private static StateFile? _state;
-	private static string? _path;
 
 	private static string FilePath => Path.Combine(Paths.ConfigPath, "BetterHammer", "menu.json");
 
-	// Read again only when the config folder is another one, as in a new game set up in the
-	// same process; otherwise memory and file agree.
-	private static StateFile State
-	{
-		get
-		{
-			string path = FilePath;
-			if (_state == null || path != _path)
-			{
-				_path = path;
-				_state = Read(path);
-			}
-			return _state;
-		}
-	}
+	private static StateFile State => _state ??= Read(FilePath);
 
 	internal static bool IsHidden(string prefab) => State.Hidden.Contains(prefab);
 
@@ -63,33 +48,24 @@ internal static class MenuState
 		return hidden;
 	}
 
-	internal static GroupMode GroupOf(string tabKey) => State.Group.TryGetValue(tabKey, out GroupMode mode) ? mode : GroupMode.Category;
+	internal static GroupMode GroupOf(string tabKey) => State.Group.GetValueOrDefault(tabKey, GroupMode.Category);
 
-	internal static void SetGroup(string tabKey, GroupMode mode)
+	internal static void SetGroup(string tabKey, GroupMode mode) => SetMode(State.Group, tabKey, mode, GroupMode.Category);
+
+	internal static SortMode SortOf(string tabKey) => State.Sort.GetValueOrDefault(tabKey, SortMode.Default);
+
+	internal static void SetSort(string tabKey, SortMode mode) => SetMode(State.Sort, tabKey, mode, SortMode.Default);
+
+	// Defaults aren't written.
+	private static void SetMode<T>(Dictionary<string, T> modes, string tabKey, T mode, T byDefault) where T : struct, Enum
 	{
-		// Defaults aren't written.
-		if (mode == GroupMode.Category)
+		if (EqualityComparer<T>.Default.Equals(mode, byDefault))
 		{
-			State.Group.Remove(tabKey);
+			modes.Remove(tabKey);
 		}
 		else
 		{
-			State.Group[tabKey] = mode;
-		}
-		Save();
-	}
-
-	internal static SortMode SortOf(string tabKey) => State.Sort.TryGetValue(tabKey, out SortMode mode) ? mode : SortMode.Default;
-
-	internal static void SetSort(string tabKey, SortMode mode)
-	{
-		if (mode == SortMode.Default)
-		{
-			State.Sort.Remove(tabKey);
-		}
-		else
-		{
-			State.Sort[tabKey] = mode;
+			modes[tabKey] = mode;
 		}
 		Save();
 	}
@@ -170,13 +146,13 @@ internal static class MenuState
 	{
 		try
 		{
-			Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-			File.WriteAllText(_path!, JsonConvert.SerializeObject(_state, Formatting.Indented));
+			Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+			File.WriteAllText(FilePath, JsonConvert.SerializeObject(_state, Formatting.Indented));
 		}
 		catch (Exception exception)
 		{
 			// The change stays in memory.
-			Debug.LogError($"BetterHammer: couldn't save the build menu's state to {_path}: {exception.Message}");
+			Debug.LogError($"BetterHammer: couldn't save the build menu's state to {FilePath}: {exception.Message}");
 		}
 	}
 }
