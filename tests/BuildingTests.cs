@@ -5,13 +5,6 @@ namespace BetterHammer.Tests
 {
     public class BuildingTests
     {
-        private static string Config(string settings)
-        {
-            var config = Host.NewConfig();
-            File.WriteAllText(Path.Combine(config, "sampleauthor.betterhammer.cfg"), settings);
-            return config;
-        }
-
         [Fact]
         public void Move_PutsThePieceDownWithItsData_RightClickAborts()
         {
@@ -130,7 +123,7 @@ spawn wood_floor 2 0 4
 spawn wood_floor 4 0 4
 aim 0 0.2 4
 press LeftAlt+LeftShift+Mouse2
-", Config("[Copying]\nMax Connected Pieces = 2\n"));
+", Host.NewConfig("[Copying]\nMax Connected Pieces = 2\n"));
 
             Assert.Contains("message: Selected 2 connected pieces (2 selected)", output);
             Assert.Contains("message center: Stopped at 2 pieces", output);
@@ -213,7 +206,7 @@ press LeftControl+Z
 press LeftControl+Z
 press LeftControl+Z
 show pieces
-", Config("[Building]\nUndo History = 2\n"));
+", Host.NewConfig("[Building]\nUndo History = 2\n"));
 
             Assert.Contains("> move 30 0 0\n> press LeftControl+Z\nmessage center: A piece can't be removed here\n", output);
             Assert.Contains("> move 300 0 0\n> press LeftControl+Z\nmessage center: A piece is too far away\n", output);
@@ -277,7 +270,7 @@ show ghost
             Assert.Contains("mesh BetterHammer_Grid: 2310 vertices around 0.00 1.00 6.78", output);
             Assert.Contains("> aim 0 20 4\n> frames 1\n> show meshes\n> aim", output);
             Assert.Contains("mesh BetterHammer_Grid: 1320 vertices around 0.00 0.12 2.00", output);
-            Assert.Contains("Grid Size = 2", File.ReadAllText(Path.Combine(config, "sampleauthor.betterhammer.cfg")));
+            Assert.Contains("Grid Size = 2", File.ReadAllText(Host.SettingsFile(config)));
             Assert.Contains("ghost: wood_beam 0.30 0.00 2.30 yaw 0, Valid", output);
         }
 

@@ -208,8 +208,7 @@ show chests
         [Fact]
         public void NearbyMaterials_OffBeyondTheRadiusOrWhenDisabled()
         {
-            var config = Host.NewConfig();
-            File.WriteAllText(Path.Combine(config, "sampleauthor.betterhammer.cfg"), "[Chests]\nUse Nearby Chests = false\n[Ground Items]\nRadius = 5\n");
+            var config = Host.NewConfig("[Chests]\nUse Nearby Chests = false\n[Ground Items]\nRadius = 5\n");
             var output = Host.Run(@"
 give Wood 1
 spawn piece_workbench 4 0 4

@@ -10,12 +10,17 @@ namespace BetterHammer.Tests
     /// </summary>
     internal static class Host
     {
-        internal static string NewConfig()
+        /// <summary>A fresh config folder, with the plug-in's settings file holding these lines when given.</summary>
+        internal static string NewConfig(string settings = null)
         {
             var folder = Path.Combine(Path.GetTempPath(), "betterhammer-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
+            if (settings != null)
+                File.WriteAllText(SettingsFile(folder), settings);
             return folder;
         }
+
+        internal static string SettingsFile(string config) => Path.Combine(config, "sampleauthor.betterhammer.cfg");
 
         internal static string Run(string script, string config = null)
         {

@@ -114,10 +114,8 @@ menu show
         [Fact]
         public void Settings_IconSizeScalesTheCells_SectionsOffGivesTheGamesMenu()
         {
-            var small = Host.NewConfig();
-            File.WriteAllText(Path.Combine(small, "sampleauthor.betterhammer.cfg"), "[Build Menu]\nIcon Size = 80\n");
-            var off = Host.NewConfig();
-            File.WriteAllText(Path.Combine(off, "sampleauthor.betterhammer.cfg"), "[Build Menu]\nSections = false\n");
+            var small = Host.NewConfig("[Build Menu]\nIcon Size = 80\n");
+            var off = Host.NewConfig("[Build Menu]\nSections = false\n");
 
             Assert.Contains("menu cells: 51.2x51.2", Host.Run("menu open\nmenu show\n", small));
             var output = Host.Run("menu open\nmenu show\n", off);

@@ -14,7 +14,7 @@ namespace BetterHammer.Tests
 
             Assert.Contains("[Info   :BetterHammer] Loaded. Features on: Sectioned build menu, Copy paint with piece, Zoom camera, " +
                 "Selecting doesn't copy, Build grid, Combos skip debug keys, Undo and redo, Key hints, Use nearby materials", output);
-            var file = File.ReadAllText(Path.Combine(config, "sampleauthor.betterhammer.cfg"));
+            var file = File.ReadAllText(Host.SettingsFile(config));
             foreach (var section in new[] { "Build Menu", "Building", "Chests", "Copying", "Debug", "Grid Appearance", "Ground Items", "Keybinds" })
                 Assert.Contains("[" + section + "]", file);
         }
@@ -22,8 +22,7 @@ namespace BetterHammer.Tests
         [Fact]
         public void DisabledFeature_StaysOffAndTheRestWorks()
         {
-            var config = Host.NewConfig();
-            File.WriteAllText(Path.Combine(config, "sampleauthor.betterhammer.cfg"), "[Debug]\nDisabledFeatures = build GRID, Nonsense\n");
+            var config = Host.NewConfig("[Debug]\nDisabledFeatures = build GRID, Nonsense\n");
             var output = Host.Run(@"
 spawn wood_floor 0 0 3
 aim 0 0.2 3
@@ -45,8 +44,7 @@ button Remove
         [Fact]
         public void OldChordValue_IsReadAsKeyAndModifier()
         {
-            var config = Host.NewConfig();
-            File.WriteAllText(Path.Combine(config, "sampleauthor.betterhammer.cfg"), "[Keybinds]\nUndo = LeftAlt + U\n");
+            var config = Host.NewConfig("[Keybinds]\nUndo = LeftAlt + U\n");
             var output = Host.Run(@"
 give Wood 10
 spawn piece_workbench 4 0 4
@@ -57,7 +55,7 @@ press LeftAlt+U
 ", config);
 
             Assert.Contains("message: Undid building 1 pieces", output);
-            var lines = File.ReadAllLines(Path.Combine(config, "sampleauthor.betterhammer.cfg"));
+            var lines = File.ReadAllLines(Host.SettingsFile(config));
             Assert.Contains("Undo = U", lines);
             Assert.Contains("Undo Modifier = Alt", lines);
         }
