@@ -275,6 +275,24 @@ show ghost
         }
 
         [Fact]
+        public void KeyCombo_SkipsTheDebugKeys()
+        {
+            var output = Host.Run(@"
+give Wood 10
+spawn piece_workbench 4 0 4
+debug on
+press Z
+button Attack
+frames 10
+press LeftControl+Z
+");
+
+            Assert.Contains("> press Z\ndebug: fly on\n", output);
+            Assert.Contains("> press LeftControl+Z\nmessage: Undid building 1 pieces\n", output);
+            Assert.DoesNotContain("fly off", output);
+        }
+
+        [Fact]
         public void AltWheel_ZoomsTheCameraNotTheGhost()
         {
             var output = Host.Run(@"

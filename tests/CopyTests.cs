@@ -84,6 +84,19 @@ show pieces
         }
 
         [Fact]
+        public void UnreadableCopiesFile_IsMovedAsideAndANewLibraryStarts()
+        {
+            var config = Host.NewConfig();
+            Directory.CreateDirectory(Path.GetDirectoryName(CopiesFile(config))!);
+            File.WriteAllText(CopiesFile(config), "{ not json");
+            var output = Host.Run(SaveHut, config);
+
+            Assert.Contains("couldn't read " + CopiesFile(config), output);
+            Assert.Contains("message: Saved Hut", output);
+            Assert.Single(Directory.GetFiles(Path.GetDirectoryName(CopiesFile(config))!, "copies.json.unreadable-*"));
+        }
+
+        [Fact]
         public void PlaceCopy_StandsAtOnceForTheCostOnceAndTabsCycle()
         {
             var output = Host.Run(SaveHut + @"
