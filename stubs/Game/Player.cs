@@ -26,9 +26,7 @@ public class Player : Humanoid
 
     public enum RequirementMode
     {
-        CanBuild,
-        IsKnown,
-        CanAlmostBuild
+        CanBuild
     }
 
     public static Player m_localPlayer;
@@ -59,7 +57,6 @@ public class Player : Humanoid
     private GameObject m_placementGhostSelection;
     private bool m_debugFly;
     private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
-    private readonly HashSet<string> m_knownMaterial = new HashSet<string>();
     private readonly Dictionary<Skills.SkillType, float> m_skillLevels = new Dictionary<Skills.SkillType, float>();
 
     protected override void Awake()
@@ -68,7 +65,6 @@ public class Player : Humanoid
         m_localPlayer = this;
         m_removeRayMask = LayerMask.GetMask("piece", "piece_nonsolid");
         m_placeRayMask = LayerMask.GetMask("piece", "piece_nonsolid", "terrain");
-        m_inventory.m_onChanged = () => m_inventory.GetAllItems().ForEach(item => m_knownMaterial.Add(item.m_shared.m_name));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -552,8 +548,7 @@ public class Player : Humanoid
             {
                 continue;
             }
-            if (mode == RequirementMode.IsKnown ? !m_knownMaterial.Contains(name)
-                : !m_noPlacementCost && m_inventory.CountItems(name) < requirement.GetAmount(0))
+            if (!m_noPlacementCost && m_inventory.CountItems(name) < requirement.GetAmount(0))
             {
                 return false;
             }
