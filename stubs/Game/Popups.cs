@@ -127,7 +127,6 @@ public class Minimap : MonoBehaviour
     public enum MapMode
     {
         None,
-        Small,
         Large
     }
 

@@ -40,24 +40,15 @@ namespace TMPro
     public enum TextAlignmentOptions
     {
         TopLeft = 257,
-        Top = 258,
-        TopRight = 260,
-        Left = 513,
         Center = 514,
         Right = 516,
         BottomLeft = 1025,
-        Bottom = 1026,
-        BottomRight = 1028,
         MidlineLeft = 4097,
-        Midline = 4098,
-        MidlineRight = 4100
     }
 
     public enum TextWrappingModes
     {
         NoWrap = 0,
         Normal = 1,
-        PreserveWhitespace = 2,
-        PreserveWhitespaceNoWrap = 3
     }
 }

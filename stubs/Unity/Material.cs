@@ -102,16 +102,11 @@ namespace UnityEngine
 
     public enum FilterMode
     {
-        Point = 0,
         Bilinear = 1,
-        Trilinear = 2
     }
 
     public enum TextureWrapMode
     {
-        Repeat = 0,
         Clamp = 1,
-        Mirror = 2,
-        MirrorOnce = 3
     }
 }

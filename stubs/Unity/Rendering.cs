@@ -3,7 +3,6 @@ namespace UnityEngine.Rendering
 {
     public enum IndexFormat
     {
-        UInt16 = 0,
         UInt32 = 1
     }
 
@@ -11,7 +10,5 @@ namespace UnityEngine.Rendering
     {
         Off = 0,
         On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3
     }
 }

@@ -55,22 +55,17 @@ namespace UnityEngine.UI
         public enum Corner
         {
             UpperLeft = 0,
-            UpperRight = 1,
-            LowerLeft = 2,
-            LowerRight = 3
         }
 
         public enum Axis
         {
             Horizontal = 0,
-            Vertical = 1
         }
 
         public enum Constraint
         {
             Flexible = 0,
             FixedColumnCount = 1,
-            FixedRowCount = 2
         }
 
         [field: SerializeField]
@@ -92,7 +87,6 @@ namespace UnityEngine.UI
         public enum FitMode
         {
             Unconstrained = 0,
-            MinSize = 1,
             PreferredSize = 2
         }
 
@@ -142,13 +136,6 @@ namespace UnityEngine
     public enum TextAnchor
     {
         UpperLeft = 0,
-        UpperCenter = 1,
-        UpperRight = 2,
-        MiddleLeft = 3,
-        MiddleCenter = 4,
-        MiddleRight = 5,
-        LowerLeft = 6,
-        LowerCenter = 7,
         LowerRight = 8
     }
 }
