@@ -19,11 +19,7 @@ namespace Jotunn
 
         private void Awake()
         {
-            // A host that loads the plug-ins again in the same process (tests) keeps the first patches.
-            if (!Harmony.HasAnyPatches("com.jotunn.jotunn"))
-            {
-                new Harmony("com.jotunn.jotunn").PatchAll(typeof(Main).Assembly);
-            }
+            new Harmony("com.jotunn.jotunn").PatchAll(typeof(Main).Assembly);
             GameHost.Commands["modpiece"] = AddModPiece;
         }
 
