@@ -210,12 +210,17 @@ button Attack
 show pieces
 show inventory
 show chests
+press LeftControl+Z
+press LeftControl+Y
+show chests
 ");
 
             Assert.Contains("  Wood 5/4\n", output);
             Assert.Contains("  piece_bench 0.00 0.00 3.00 yaw 0\n", output);
             Assert.Contains("inventory: Hammer 1\n", output);
             Assert.Contains("chests:\n  chest -3.00 0.00 0.00: Wood 1\n", output);
+            // The redo pays from the pile the undo dropped, as the build did.
+            Assert.EndsWith("message: Redid building 1 pieces\n> show chests\nchests:\n  chest -3.00 0.00 0.00: Wood 1\n", output);
         }
 
         [Fact]

@@ -482,6 +482,10 @@ namespace BetterHammer.History
             return _costHolder;
         }
 
+        // The combined cost is paid like the selected piece's: a shortfall comes from the ground and chests.
+        internal static bool IsCost(Piece.Requirement[] requirements) =>
+            _costHolder != null && _costHolder.m_resources == requirements;
+
         private static void Swing(Player player)
         {
             var item = player.GetRightItem();

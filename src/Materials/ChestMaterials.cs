@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using BetterHammer.Core;
+using BetterHammer.History;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
@@ -37,8 +38,8 @@ namespace BetterHammer.Materials
 		/// </summary>
 		private static int _countDepth;
 		/// <summary>
-		/// Set only while the selected piece's own requirements are consumed. It lets RemoveItem
-		/// draw the shortfall from outside the inventory.
+		/// Set only while the selected piece's own requirements, or the undo history's combined cost,
+		/// are consumed. It lets RemoveItem draw the shortfall from outside the inventory.
 		/// </summary>
 		private static bool _consuming;
 
@@ -363,10 +364,11 @@ namespace BetterHammer.Materials
 			private static void Prefix(Player __instance, Piece.Requirement[] requirements, out bool __state)
 			{
 				// This is a reference check: only consuming the selected piece's own requirement
-				// array is redirected. Other ConsumeResources calls are left alone.
-				__state = Active(__instance) && __instance.InPlaceMode() &&
-					__instance.GetSelectedPiece() != null &&
-					__instance.GetSelectedPiece().m_resources == requirements;
+				// array, or the undo history's combined cost, is redirected. Other ConsumeResources
+				// calls are left alone.
+				__state = Active(__instance) && (UndoHistory.IsCost(requirements) ||
+					__instance.InPlaceMode() && __instance.GetSelectedPiece() != null &&
+					__instance.GetSelectedPiece().m_resources == requirements);
 				if (__state) _consuming = true;
 			}
 
