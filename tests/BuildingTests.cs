@@ -180,7 +180,7 @@ show pieces
         }
 
         [Fact]
-        public void Undo_KeepsTheHistoryLimit_BlockedAwayFromTheWorkbenchOrTooFar()
+        public void Undo_KeepsTheHistoryLimit_BlockedAwayFromTheWorkbenchOrTooFar_FreeInANoCostWorld()
         {
             var output = Host.Run(@"
 give Wood 50
@@ -213,6 +213,19 @@ show pieces
             Assert.Equal(3, output.Split("message: Undid building 1 pieces").Length);
             Assert.Contains("message: Nothing to undo", output);
             Assert.Contains("pieces: 2\n  piece_workbench -4.00 0.00 0.00 yaw 0\n  wood_floor 0.00 0.00 4.00 yaw 0\n", output);
+
+            // A world without build costs rebuilds a removed piece with no materials anywhere.
+            var free = Host.Run(@"
+worldkey NoBuildCost
+spawn piece_workbench -4 0 0
+spawn wood_floor 0 0 4
+aim 0 0.2 4
+frames 10
+button Remove
+press LeftControl+Z
+", Host.NewConfig("[Chests]\nUse Nearby Chests = false\n[Ground Items]\nRadius = 0\n"));
+
+            Assert.Contains("message: Undid removing 1 pieces", free);
         }
 
         [Fact]

@@ -121,7 +121,7 @@ show ghost
         }
 
         [Fact]
-        public void PlaceCopy_IsBlockedWithoutMaterialOrStation()
+        public void PlaceCopy_IsBlockedWithoutMaterialOrStation_FreeInANoCostWorld()
         {
             var output = Host.Run(SaveHut + @"
 take Wood 47
@@ -138,6 +138,11 @@ show pieces
             Assert.Contains("message center: Missing requirements", output);
             Assert.Contains("message center: Required crafting station not in range", output);
             Assert.Contains("pieces: 3\n", output);
+
+            var free = Host.Run(SaveHut + "take Wood 47\nworldkey NoBuildCost\naim -4 0 3\nbutton Attack\nshow inventory\n");
+
+            Assert.Contains("message: Placed 2 pieces", free);
+            Assert.Contains("inventory: Hammer 1, Wood 3", free);
         }
 
         [Fact]

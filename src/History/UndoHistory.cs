@@ -393,7 +393,7 @@ namespace BetterHammer.History
             // The whole set's cost is checked first and paid once at the end.
             var noCost = player.m_noPlacementCost || ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoBuildCost);
             var cost = CostOf(prefabs);
-            if (!player.m_noPlacementCost && !player.HaveRequirements(cost, Player.RequirementMode.CanBuild))
+            if (!noCost && !player.HaveRequirements(cost, Player.RequirementMode.CanBuild))
             {
                 player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
                 return Outcome.Blocked;

@@ -746,7 +746,8 @@ namespace BetterHammer.Structures
                 return;
             }
             // The combined piece carries the whole copy's cost, so one check covers all parts.
-            if (!player.m_noPlacementCost && !player.HaveRequirements(_active.Piece, Player.RequirementMode.CanBuild))
+            if (!player.m_noPlacementCost && !ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoBuildCost)
+                && !player.HaveRequirements(_active.Piece, Player.RequirementMode.CanBuild))
             {
                 player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
                 return;

@@ -29,6 +29,7 @@ public partial class GameHost
         ["type"] = (args, output) => Type(string.Join(" ", args)),
         ["popup"] = (args, output) => Answer(args[0] == "yes"),
         ["debug"] = (args, output) => Player.m_debugMode = args[0] == "on",
+        ["worldkey"] = (args, output) => ZoneSystem.instance.SetGlobalKey(Enum.Parse<GlobalKeys>(args[0], true)),
         ["show"] = Show,
     };
 

@@ -21,6 +21,8 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
 
+    public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key);
+
     // Where a ray straight down meets the terrain.
     public float GetGroundHeight(Vector3 p)
     {
