@@ -221,6 +221,7 @@ namespace BetterHammer.Structures
       {
         parts.Add(CopyLibrary.MakePart(PrefabOf(source), source.transform.position, source.transform.rotation, PaintBridge.GetPaint(source.gameObject)));
       }
+      _groupReference = target;
       GhostGroup.Begin(player, parts, GhostGroup.Owner.Move, target, -1);
       player.Message(MessageHud.MessageType.TopLeft,
           Localization.instance.Localize("$betterhammer_move_started_group", Sources.Count.ToString(CultureInfo.InvariantCulture)));
@@ -741,7 +742,8 @@ namespace BetterHammer.Structures
         _paused = true;
         _pausedRotation = player.m_placeRotation;
         _pausedSnapPoint = player.m_manualSnapPoint;
-        // The last reference captured at a ghost rebuild is what the group resumes around.
+        // The last reference captured at the pickup or a ghost rebuild is what the group resumes
+        // around.
         _pausedReference = MovingGroup ? _groupReference : 0;
         if (GhostGroup.ActiveOwner == GhostGroup.Owner.Move)
         {
@@ -752,14 +754,14 @@ namespace BetterHammer.Structures
       }
 
       // Resumes only on leaving repair mode while still in place mode. If the selection changed
-      // meanwhile, the next abort check ends the move.
+      // or a piece is gone meanwhile, the next abort check ends the move.
       if (!_paused || pausing || !player.InPlaceMode())
       {
         return;
       }
 
       _paused = false;
-      if (SelectedIsMovedPiece(player))
+      if (SelectedIsMovedPiece(player) && !Sources.Exists(source => source == null || !source.IsValid()))
       {
         Resume(player);
       }
