@@ -243,15 +243,14 @@ namespace BetterHammer.UI
                 // The real label is put back further down.
                 hint.LabelText = AddText(textTemplate, item.transform, LongerLabel(hint));
                 hint.ShowingAltLabel = false;
-                // Keys is overwritten with the expanded list. The loop below, and any later
-                // Create, see bound key names instead of these tokens. NoPlus and ScrollIcon pass
-                // through unchanged.
-                hint.Keys = ExpandShortcuts(hint.Keys);
+                // The loop below sees bound key names instead of the tokens, which stay in Keys
+                // for any later Create. NoPlus and ScrollIcon pass through unchanged.
+                string[] keys = ExpandShortcuts(hint.Keys);
 
                 // Join the keys with "+"s
-                for (int key = 0; key < hint.Keys.Length; key++)
+                for (int key = 0; key < keys.Length; key++)
                 {
-                    if (hint.Keys[key] == NoPlus)
+                    if (keys[key] == NoPlus)
                     {
                         // Children here are the label, then each key with its "+" before it. For
                         // copy_piece that is label, Left Shift, "+", TabLeft, so childCount 4
@@ -262,12 +261,12 @@ namespace BetterHammer.UI
                     }
 
                     // No "+" before the first key or right after NoPlus.
-                    if (key > 0 && hint.Keys[key - 1] != NoPlus)
+                    if (key > 0 && keys[key - 1] != NoPlus)
                     {
                         AddText(plusTemplate, item.transform, "+");
                     }
 
-                    if (hint.Keys[key] == ScrollIcon)
+                    if (keys[key] == ScrollIcon)
                     {
                         GameObject scroll = UnityEngine.Object.Instantiate(scrollTemplate.gameObject, item.transform, false);
                         scroll.SetActive(true);
@@ -295,7 +294,7 @@ namespace BetterHammer.UI
                     {
                         GameObject keyItem = UnityEngine.Object.Instantiate(keyTemplate.gameObject, item.transform, false);
                         keyItem.SetActive(true);
-                        keyItem.GetComponentInChildren<TextMeshProUGUI>().text = KeyText(hint.Keys[key]);
+                        keyItem.GetComponentInChildren<TextMeshProUGUI>().text = KeyText(keys[key]);
                     }
                 }
 

@@ -287,17 +287,17 @@ internal static class KeyHintUI
       // The label is always child 0, with the keys after it.
       hint.LabelText = AddText(labelTemplate, item.transform, Localization.instance.Localize(hint.Label));
       hint.ShowingSelectionLabel = false;
-      hint.Keys = ExpandShortcuts(hint.Keys);
-      for (int i = 0; i < hint.Keys.Length; i++)
+      string[] keys = ExpandShortcuts(hint.Keys);
+      for (int i = 0; i < keys.Length; i++)
       {
         // NoPlus adds no child and only drops the "+" before the next key, e.g. Shift, TabLeft,
         // NoPlus, TabRight shows "Shift + TabLeft TabRight".
-        if (hint.Keys[i] == NoPlus) continue;
+        if (keys[i] == NoPlus) continue;
 
         // A "+" goes between keys, never before the first.
-        if (i > 0 && hint.Keys[i - 1] != NoPlus) AddText(plusTemplate, item.transform, "+");
+        if (i > 0 && keys[i - 1] != NoPlus) AddText(plusTemplate, item.transform, "+");
 
-        if (hint.Keys[i] == ScrollIcon)
+        if (keys[i] == ScrollIcon)
         {
           GameObject icon = Object.Instantiate(scrollTemplate.gameObject, item.transform, false);
           icon.SetActive(true);
@@ -318,7 +318,7 @@ internal static class KeyHintUI
         {
           GameObject background = Object.Instantiate(backgroundTemplate.gameObject, item.transform, false);
           background.SetActive(true);
-          background.GetComponentInChildren<TextMeshProUGUI>().text = KeyText(hint.Keys[i]);
+          background.GetComponentInChildren<TextMeshProUGUI>().text = KeyText(keys[i]);
         }
       }
 

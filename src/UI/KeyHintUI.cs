@@ -313,15 +313,16 @@ internal static class KeyHintUI
             hint.LabelText.alignment = TextAlignmentOptions.Right;  // the left stack's labels end at the same edge
             hint.Showing = 0;
             // Keys are expanded before the loop, so one rebindable token can become several keys,
-            // and gap positions refer to the expanded list.
-            hint.Keys = ExpandShortcuts(hint.Keys);
+            // and gap positions refer to the expanded list. The tokens stay, so a later Create
+            // shows the keys as bound then.
+            var keys = ExpandShortcuts(hint.Keys);
 
-            for (var i = 0; i < hint.Keys.Length; i++)
+            for (var i = 0; i < keys.Length; i++)
             {
                 // For the copy piece row (Left Shift, TabLeft, gap, TabRight), the children at the
                 // gap are label, Shift, "+" and TabLeft, so childCount is 4 and AlignedParts
                 // becomes 3.
-                if (hint.Keys[i] == NoPlus)
+                if (keys[i] == NoPlus)
                 {
                     // The last part so far and everything after it keep their own widths.
                     hint.AlignedParts = Mathf.Min(hint.AlignedParts, item.transform.childCount - 1);
@@ -329,9 +330,9 @@ internal static class KeyHintUI
                 }
                 // A "+" separates consecutive keys, except before the first key and straight after
                 // a gap.
-                if (i > 0 && hint.Keys[i - 1] != NoPlus) AddText(middot!, item.transform, "+");
+                if (i > 0 && keys[i - 1] != NoPlus) AddText(middot!, item.transform, "+");
 
-                if (hint.Keys[i] == ScrollIcon)
+                if (keys[i] == ScrollIcon)
                 {
                     var icon = Object.Instantiate(mouse!.gameObject, item.transform, false);
                     icon.SetActive(true);
@@ -351,7 +352,7 @@ internal static class KeyHintUI
                     var key = Object.Instantiate(labelFrame!.gameObject, item.transform, false);
                     key.SetActive(true);
                     // Each key token goes through the game's localisation before it is shown.
-                    key.GetComponentInChildren<TextMeshProUGUI>().text = KeyText(hint.Keys[i]);
+                    key.GetComponentInChildren<TextMeshProUGUI>().text = KeyText(keys[i]);
                 }
             }
 
