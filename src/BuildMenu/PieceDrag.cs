@@ -48,8 +48,14 @@ namespace BetterHammer.BuildMenu
         public void OnDrag(PointerEventData eventData)
         {
             if (_forwarding) { _scroll.OnDrag(eventData); return; }
-            _ghost?.Follow(eventData);
+            // Made again when the button comes back mid-drag, after OnDisable took the ghost down.
+            (_ghost ??= DragGhost.ForIcon(_button.m_icon, eventData)).Follow(eventData);
         }
+
+        /// <summary>
+        /// A button closed or destroyed mid-drag gets no end-drag, so its ghost is taken down here.
+        /// </summary>
+        private void OnDisable() { _ghost?.Destroy(); _ghost = null; }
 
         public void OnEndDrag(PointerEventData eventData)
         {
@@ -125,8 +131,14 @@ namespace BetterHammer.BuildMenu
         public void OnDrag(PointerEventData eventData)
         {
             if (_forwarding) { _scroll.OnDrag(eventData); return; }
-            _ghost?.Follow(eventData);
+            // Made again when the tab comes back mid-drag, after OnDisable took the ghost down.
+            (_ghost ??= DragGhost.ForText(_button.CurrentText, _button.GetComponentInChildren<TextMeshProUGUI>(), eventData)).Follow(eventData);
         }
+
+        /// <summary>
+        /// A tab closed or destroyed mid-drag gets no end-drag, so its ghost is taken down here.
+        /// </summary>
+        private void OnDisable() { _ghost?.Destroy(); _ghost = null; }
 
         public void OnEndDrag(PointerEventData eventData)
         {
