@@ -96,6 +96,7 @@ namespace BetterHammer.Grid
 
         private GameObject _object;
         private Mesh _mesh;
+        private Material _material;
         /// <summary>
         /// False until the first Rebuild. Show then always rebuilds, whatever the cached values
         /// hold.
@@ -150,8 +151,11 @@ namespace BetterHammer.Grid
                 Object.Destroy(_object);
             if (_mesh != null)
                 Object.Destroy(_mesh);
+            if (_material != null)
+                Object.Destroy(_material);
             _object = null;
             _mesh = null;
+            _material = null;
             _hasMesh = false;
         }
 
@@ -192,10 +196,10 @@ namespace BetterHammer.Grid
             filter.sharedMesh = _mesh;
 
             var renderer = _object.AddComponent<MeshRenderer>();
-            Material material = new Material(shader);
+            _material = new Material(shader);
             // Two materials so the regular grid and the chunk borders can be drawn as separate
             // submeshes, each with its own flat colour set as vertex colours (no gradient).
-            renderer.sharedMaterials = new[] { material, material };
+            renderer.sharedMaterials = new[] { _material, _material };
             renderer.shadowCastingMode = ShadowCastingMode.Off;
             renderer.receiveShadows = false;
 
