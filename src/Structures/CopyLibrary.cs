@@ -297,6 +297,10 @@ namespace BetterHammer.Structures
             _table.m_pieces.Remove(copy.Piece.gameObject);
             Copies.Remove(copy);
             RefreshNames();
+            // Its object and rendered icon go too; a fallback icon is the first piece's own.
+            if (copy.Piece.m_icon != copy.Prefabs[0].m_icon)
+                UnityEngine.Object.Destroy(copy.Piece.m_icon);
+            UnityEngine.Object.Destroy(copy.Piece.gameObject);
             // Numbers are kept, so the remaining names don't change.
             _file.Copies.Remove(copy.Saved);
             Save();
