@@ -746,8 +746,8 @@ namespace BetterHammer.Structures
                 return;
             }
             // The combined piece carries the whole copy's cost, so one check covers all parts.
-            if (!player.m_noPlacementCost && !ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoBuildCost)
-                && !player.HaveRequirements(_active.Piece, Player.RequirementMode.CanBuild))
+            var noCost = player.m_noPlacementCost || ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoBuildCost);
+            if (!noCost && !player.HaveRequirements(_active.Piece, Player.RequirementMode.CanBuild))
             {
                 player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
                 return;
@@ -775,7 +775,7 @@ namespace BetterHammer.Structures
             // Placing the parts leaves the player's build rotation as it was.
             player.m_placeRotation = saved;
             // The copy's combined cost, once for the whole structure.
-            if (!player.m_noPlacementCost && !ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoBuildCost))
+            if (!noCost)
             {
                 // Resources are taken once, from the combined recipe.
                 player.ConsumeResources(_active.Piece.m_resources, 0, -1, 1);
