@@ -81,7 +81,7 @@ internal static class KeyHintUI
     private const float RowSpacing = 12f;
     private const float RowHeight = 32f;
     private const float LeftLabelMinWidth = 230f;       // minimum width of the left stack's labels
-    private static readonly Vector2 LeftStackOffset = new(LabelFontSize, 190f);   // its top left corner sits this far right of and below the screen's
+    private static readonly Vector2 LeftStackOffset = new(16f, 190f);   // its top left corner sits this far right of and below the screen's
     private const float RightStackLift = 12f;            // up from the keyboard row's top right corner
     /// <summary>
     /// A gap in a key list: no "+" goes before the next key, and parts from the gap onward keep
@@ -257,16 +257,16 @@ internal static class KeyHintUI
         // The row's right padding in world units; without a HorizontalLayoutGroup, the stack sits
         // on the corner itself.
         var rightInset = keyboardLayout != null ? keyboardLayout.padding.right * _keyboard.lossyScale.x : 0f;
-        var stacking = corners[2].z;
+        var depth = corners[2].z;
         // The right stack's pivot is its bottom right, so this places that corner; at a lossy y
         // scale of 0.5, the lift of 12 becomes 6 world units.
-        _stacks![(int)Side.Right].position = new Vector3(corners[2].x - rightInset, corners[2].y + RightStackLift * _keyboard.lossyScale.y, stacking);
+        _stacks![(int)Side.Right].position = new Vector3(corners[2].x - rightInset, corners[2].y + RightStackLift * _keyboard.lossyScale.y, depth);
 
         _screen!.GetWorldCorners(corners);
         var scale = _screen.lossyScale;
         // Corner 1 is the canvas's top left, and the offset is in canvas units: at a lossy scale
         // of 2, the stack's top left sits 32 right of that corner and 380 below it.
-        _stacks[(int)Side.Left].position = new Vector3(corners[1].x + LeftStackOffset.x * scale.x, corners[1].y - LeftStackOffset.y * scale.y, stacking);
+        _stacks[(int)Side.Left].position = new Vector3(corners[1].x + LeftStackOffset.x * scale.x, corners[1].y - LeftStackOffset.y * scale.y, depth);
     }
 
     private static bool Create(KeyHints keyHints)
@@ -276,14 +276,14 @@ internal static class KeyHintUI
         var keyboard = keyHints.m_buildHints.transform.Find("Keyboard");
         var template = keyboard != null ? keyboard.Find("Copy") : null;
         var rotate = keyboard != null ? keyboard.Find("rotate") : null;
-        var plus = template != null ? template.Find("Text") : null;
-        var middot = template != null ? template.Find("Text (1)") : null;
-        var labelFrame = template != null ? template.Find("key_bkg") : null;
+        var labelTemplate = template != null ? template.Find("Text") : null;
+        var plusTemplate = template != null ? template.Find("Text (1)") : null;
+        var keyTemplate = template != null ? template.Find("key_bkg") : null;
         var mouse = rotate != null ? rotate.Find("mousew_icon") : null;
         var row = keyboard != null ? keyboard.GetComponent<HorizontalLayoutGroup>() : null;
         // The children can only be found if template and rotate were found, so these five checks
         // cover every lookup.
-        if (plus == null || middot == null || labelFrame == null || mouse == null || row == null)
+        if (labelTemplate == null || plusTemplate == null || keyTemplate == null || mouse == null || row == null)
         {
             _createFailed = true;
             Debug.LogWarning("BetterHammer: vanilla build key hints layout not as expected, not adding key hints.");
@@ -309,7 +309,7 @@ internal static class KeyHintUI
 
             // The label starts with the longest variant, so layout measures the widest text before
             // widths are equalised.
-            hint.LabelText = AddText(plus!, item.transform, LongestLabel(hint));
+            hint.LabelText = AddText(labelTemplate!, item.transform, LongestLabel(hint));
             hint.LabelText.alignment = TextAlignmentOptions.Right;  // the left stack's labels end at the same edge
             hint.Showing = 0;
             // Keys are expanded before the loop, so one rebindable token can become several keys,
@@ -330,7 +330,7 @@ internal static class KeyHintUI
                 }
                 // A "+" separates consecutive keys, except before the first key and straight after
                 // a gap.
-                if (i > 0 && keys[i - 1] != NoPlus) AddText(middot!, item.transform, "+");
+                if (i > 0 && keys[i - 1] != NoPlus) AddText(plusTemplate!, item.transform, "+");
 
                 if (keys[i] == ScrollIcon)
                 {
@@ -349,7 +349,7 @@ internal static class KeyHintUI
                 }
                 else
                 {
-                    var key = Object.Instantiate(labelFrame!.gameObject, item.transform, false);
+                    var key = Object.Instantiate(keyTemplate!.gameObject, item.transform, false);
                     key.SetActive(true);
                     // Each key token goes through the game's localisation before it is shown.
                     key.GetComponentInChildren<TextMeshProUGUI>().text = KeyText(keys[i]);
@@ -496,8 +496,8 @@ internal static class KeyHintUI
         instance.SetActive(true);
 
         // The template's LayoutElement is removed so that the copy is sized by its own text.
-        var ready = instance.GetComponent<LayoutElement>();
-        if (ready != null) Object.DestroyImmediate(ready);
+        var layoutElement = instance.GetComponent<LayoutElement>();
+        if (layoutElement != null) Object.DestroyImmediate(layoutElement);
 
         var label = instance.GetComponent<TextMeshProUGUI>();
         label.enableAutoSizing = false;
