@@ -32,9 +32,9 @@ namespace BetterHammer.Grid
         private static ConfigEntry<float> _chunkCentreLineWidth;
         private static ConfigEntry<Color> _chunkCentreLineColor;
 
+        private static float Radius { get { return _radius.Value; } }
         // Distance in metres from the grid centre where fading starts. Kept below _radius so the fade
         // still has some room even if the two are set close to each other.
-        private static float Radius { get { return _radius.Value; } }
         private static float FadeStart { get { return Mathf.Min(_fadeStart.Value, Radius - 0.01f); } }
         private static float RebuildDistance { get { return _rebuildDistance.Value; } }
         private static float Lift { get { return _lift.Value; } }
@@ -120,18 +120,18 @@ namespace BetterHammer.Grid
             if (!EnsureObject())
                 return;
 
-            Vector2 center2 = ToPlane(plane, aim);
+            Vector2 aimOnPlane = ToPlane(plane, aim);
             float normal = NormalCoord(plane, aim);
 
             // Snap the centre to the grid size, whatever plane the grid is drawn on.
-            var snap = new Vector2(Mathf.Round(center2.x / size) * size, Mathf.Round(center2.y / size) * size);
+            var snap = new Vector2(Mathf.Round(aimOnPlane.x / size) * size, Mathf.Round(aimOnPlane.y / size) * size);
 
             // Terrain grids take their height per vertex, so only walls and flat planes rebuild
             // when their fixed coordinate moves by more than 1cm. The distance is measured from
             // the raw aim to the snapped centre last built.
             bool rebuild = !_hasMesh || !Mathf.Approximately(size, _builtSize) || plane != _builtPlane || sign != _builtSign
                            || (plane != GridPlane.Terrain && Mathf.Abs(normal - _builtNormalValue) > 0.01f)
-                           || (center2 - _builtCenter).magnitude > RebuildDistance;
+                           || (aimOnPlane - _builtCenter).magnitude > RebuildDistance;
             if (rebuild)
                 Rebuild(snap, size, plane, sign, normal);
 

@@ -198,7 +198,7 @@ namespace BetterHammer.History
         internal static void RecordMoved(List<GameObject> moved, List<(Vector3 pos, Quaternion rot)> from)
         {
             if (_replaying) return;
-            var entry = Describe(Kind.Move, moved.Select(created => created != null ? created.GetComponent<Piece>() : null).ToList());
+            var entry = Describe(Kind.Move, moved.Select(go => go != null ? go.GetComponent<Piece>() : null).ToList());
             // For a move, Describe returns null if any piece cannot be described. The count check
             // keeps Poses and MovedTo index-aligned with Pieces.
             if (entry == null || entry.Pieces.Count != from.Count) return;

@@ -12,8 +12,8 @@ namespace BetterHammer.Materials
 	// While building, missing materials are taken out of nearby chests.
 	//
 	// The game checks the player's inventory directly for every step - requirement display,
-	// pickability, and consumption - so all three are covered by making the inventory report,
-	// and on Remove finding, more than it really holds. Nothing is taken from a chest until the
+	// pickability, and consumption - so all three are covered by making the inventory count,
+	// and RemoveItem find, more than it really holds. Nothing is taken from a chest until the
 	// placement actually happens, where only a shortfall is covered.
 	internal static class ChestMaterials
 	{

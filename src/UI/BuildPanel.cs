@@ -126,10 +126,10 @@ namespace BetterHammer.UI {
             // move out by half of that on either side.
             var widen = SlotStep * (slots - BaseSlots);
             // Example: 10 slots widen the panel by 264 and move each icon 132 out.
-            var half = new Vector2(widen, 0f);
-            _panel.sizeDelta = _panelSize + half;
-            _requirements.sizeDelta = _requirementsSize + half;
-            _top.sizeDelta = _topSize + half;
+            var growth = new Vector2(widen, 0f);
+            _panel.sizeDelta = _panelSize + growth;
+            _requirements.sizeDelta = _requirementsSize + growth;
+            _top.sizeDelta = _topSize + growth;
             _buildIcon.anchoredPosition = _buildIconPosition - new Vector2(widen / 2f, 0f);
             if (_snappingIcon != null) _snappingIcon.anchoredPosition = _snappingIconPosition + new Vector2(widen / 2f, 0f);
         }
