@@ -207,20 +207,20 @@ namespace BetterHammer.Core
         /// </summary>
         private static string FindMissingMember(Type type)
         {
-            var queue = new Stack<MethodBase>();
+            var pending = new Stack<MethodBase>();
             // Nested types count as part of the patch class, so methods declared inside them are
             // checked too.
             foreach (Type part in AccessTools.GetTypesFromAssembly(OurAssembly)
                 .Where(t => Outermost(t) == type))
             {
-                foreach (MethodBase method in part.GetMethods(AccessTools.allDeclared)) queue.Push(method);
-                foreach (MethodBase method in part.GetConstructors(AccessTools.allDeclared)) queue.Push(method);
+                foreach (MethodBase method in part.GetMethods(AccessTools.allDeclared)) pending.Push(method);
+                foreach (MethodBase method in part.GetConstructors(AccessTools.allDeclared)) pending.Push(method);
             }
 
             var seen = new HashSet<MethodBase>();
-            while (queue.Count > 0)
+            while (pending.Count > 0)
             {
-                MethodBase method = queue.Pop();
+                MethodBase method = pending.Pop();
                 // The seen set stops cycles, such as two methods that call each other.
                 if (!seen.Add(method)) continue;
 
@@ -231,7 +231,7 @@ namespace BetterHammer.Core
                     Callees[method] = callees;
                 }
 
-                foreach (MethodBase callee in callees) queue.Push(callee);
+                foreach (MethodBase callee in callees) pending.Push(callee);
             }
 
             return null;

@@ -29,8 +29,8 @@ namespace BetterHammer.Core
                 // Strips the prefix and suffix: "BetterHammer.Translations.English.json" (38
                 // characters) gives Substring(26, 38 - 26 - 5) = "English".
                 var language = name.Substring(ResourcePrefix.Length, name.Length - ResourcePrefix.Length - ResourceSuffix.Length);
-                using var stream = new StreamReader(assembly.GetManifestResourceStream(name));
-                localization.AddJsonFile(language, stream.ReadToEnd());
+                using var reader = new StreamReader(assembly.GetManifestResourceStream(name));
+                localization.AddJsonFile(language, reader.ReadToEnd());
             }
         }
     }

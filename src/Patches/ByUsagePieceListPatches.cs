@@ -34,8 +34,8 @@ internal static class ByUsagePieceListPatches
         if (index < 0 || index >= __instance.m_availableTags.Count
                       || !PieceCategories.IsOwnTag(__instance.m_availableTags[index]))
             return true;
-        // Tag 1000000 shows as the modded section, and any other own tag shows as hidden.
-        __result = __instance.m_availableTags[index] == 1000000
+        // The modded tag shows as the modded section, and any other own tag shows as hidden.
+        __result = __instance.m_availableTags[index] == PieceCategories.ModdedTagId
                        ? "$betterhammer_menu_modded"
                        : "$betterhammer_menu_hidden";
         return false;

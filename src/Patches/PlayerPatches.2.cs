@@ -117,7 +117,7 @@ internal static class Player_UpdateBuildGuiInput_Patch
     {
         if (__instance != Player.m_localPlayer) return true;
 
-        var composite = BetterHammerPlugin.ShiftHeld()
+        var modifierHeld = BetterHammerPlugin.ShiftHeld()
                      || BetterHammerPlugin.CtrlHeld()
                      || BetterHammerPlugin.AltHeld();
 
@@ -125,7 +125,7 @@ internal static class Player_UpdateBuildGuiInput_Patch
         // the hammer is equipped.
         return !PieceMover.RightClickConsumed
             && !MultiCopy.RightClickConsumed
-            && (!composite || !BetterHammerPlugin.IsHammerEquipped(__instance));
+            && (!modifierHeld || !BetterHammerPlugin.IsHammerEquipped(__instance));
     }
 }
 
