@@ -194,14 +194,14 @@ namespace BetterHammer.Structures
 
             // Positions are stored relative to the first piece. With the first at (10,0,5), a
             // piece at (12,1,5) is saved as (2,1,0), and the first is always saved at the origin.
-            var center = pieces[0].position;
+            var origin = pieces[0].position;
             // Numbers only ever grow and are never reused, even after a delete.
             var saved = new SavedCopy { Number = _file.NextNumber++ };
             saved.Name = CleanName(name, saved.Number);
 
             foreach (var (prefab, position, rotation, paint) in pieces)
             {
-                var offset = position - center;
+                var offset = position - origin;
                 saved.Pieces.Add(new SavedPiece
                 {
                     Prefab = prefab.name,
@@ -330,13 +330,13 @@ namespace BetterHammer.Structures
             // A null name in the file means the default name for the number, localized at load.
             var copy = new Copy { Name = CleanName(saved.Name, saved.Number) ?? DefaultName(saved.Number), Saved = saved };
 
-            foreach (var saved_piece in saved.Pieces)
+            foreach (var savedPiece in saved.Pieces)
             {
-                var prefab = ZNetScene.instance.GetPrefab(saved_piece.Prefab);
+                var prefab = ZNetScene.instance.GetPrefab(savedPiece.Prefab);
                 var piece = prefab != null ? prefab.GetComponent<Piece>() : null;
                 if (piece == null)
                 {
-                    Debug.LogWarning($"BetterHammer: copy {saved.Number} uses missing piece {saved_piece.Prefab}, not adding it.");
+                    Debug.LogWarning($"BetterHammer: copy {saved.Number} uses missing piece {savedPiece.Prefab}, not adding it.");
                     // One missing prefab skips the whole copy, not just that piece. The entry
                     // stays in the file, so it comes back once the prefab exists.
                     return null;
@@ -348,10 +348,10 @@ namespace BetterHammer.Structures
                 copy.Parts.Add(new Part
                 {
                     Prefab = piece,
-                    Position = new Vector3(saved_piece.Position[0], saved_piece.Position[1], saved_piece.Position[2]),
-                    Rotation = new Quaternion(saved_piece.Rotation[0], saved_piece.Rotation[1], saved_piece.Rotation[2], saved_piece.Rotation[3]).normalized,
+                    Position = new Vector3(savedPiece.Position[0], savedPiece.Position[1], savedPiece.Position[2]),
+                    Rotation = new Quaternion(savedPiece.Rotation[0], savedPiece.Rotation[1], savedPiece.Rotation[2], savedPiece.Rotation[3]).normalized,
                     SnapCount = SnapPoints.Count,
-                    Paint = saved_piece.Paint
+                    Paint = savedPiece.Paint
                 });
                 copy.Prefabs.Add(piece);
             }

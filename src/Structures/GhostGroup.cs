@@ -225,10 +225,10 @@ namespace BetterHammer.Structures
             // not in the list also falls back to 0.
             var current = point < 0 ? 0 : order.IndexOf((piece, point));
             if (current < 0) current = 0;
-            var (np, ns) = order[(current + step + order.Count) % order.Count];
+            var (nextPiece, nextPoint) = order[(current + step + order.Count) % order.Count];
             // A piece of -1 keeps the current reference, so only the snap point becomes -1.
-            if (np >= 0) piece = np;
-            point = ns;
+            if (nextPiece >= 0) piece = nextPiece;
+            point = nextPoint;
         }
 
         internal static void AfterUpdatePlacementGhost(Player player, bool flashGuardStone)

@@ -78,16 +78,16 @@ namespace BetterHammer.Structures
             }
             // This is taken before the input checks, so a frame that refuses input still claims
             // the button while a copy is being placed.
-            var inPlaceMode = Placing;
+            var wasPlacing = Placing;
             if (!takeInput || !player.InPlaceMode() || player.IsDead() ||
                 Hud.IsPieceSelectionVisible() || Hud.InRadial() || ZInput.IsGamepadActive() ||
                 !BetterHammerPlugin.IsHammerEquipped(player))
             {
-                return inPlaceMode;
+                return wasPlacing;
             }
             var removeDown = BetterHammerPlugin.AltHeld() && ZInput.GetButtonDown(RemoveButton);
             var primaryDown = ZInput.GetButtonDown(PlaceButton);
-            var consumed = inPlaceMode;
+            var consumed = wasPlacing;
             var shift = BetterHammerPlugin.ShiftHeld();
             var ctrl = BetterHammerPlugin.CtrlHeld();
             if (removeDown)

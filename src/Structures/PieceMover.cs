@@ -83,13 +83,13 @@ namespace BetterHammer.Structures
         player.Message(MessageHud.MessageType.TopLeft, abortReason);
       }
 
-      var displaced = Moving;
+      var wasMoving = Moving;
       // When input is skipped, this still reports whether a move was under way, so placing stays
       // blocked.
       if (!takeInput || !player.InPlaceMode() || player.IsDead() || Hud.IsPieceSelectionVisible() || Hud.InRadial() ||
           ZInput.IsGamepadActive() || !BetterHammerPlugin.IsHammerEquipped(player))
       {
-        return displaced;
+        return wasMoving;
       }
 
       // Ctrl+Remove also works during a move; the hovered piece or group then replaces the held
@@ -117,7 +117,7 @@ namespace BetterHammer.Structures
         PutDown(player);
       }
 
-      return (displaced || Moving) && !_paused;
+      return (wasMoving || Moving) && !_paused;
     }
 
     internal static void BlockVanillaPlacing(Player player)
@@ -153,13 +153,13 @@ namespace BetterHammer.Structures
 
     private static void PickUp(Player player)
     {
-      var pieces = MultiCopy.PiecesToMove(player.GetHoveringPiece(), out var target);
+      var pieces = MultiCopy.PiecesToMove(player.GetHoveringPiece(), out var reference);
       if (pieces == null)
       {
         return;
       }
 
-      var piece = pieces[target];
+      var piece = pieces[reference];
       var sources = new List<ZNetView>();
       foreach (var source in pieces)
       {
@@ -221,8 +221,8 @@ namespace BetterHammer.Structures
       {
         parts.Add(CopyLibrary.MakePart(PrefabOf(source), source.transform.position, source.transform.rotation, PaintBridge.GetPaint(source.gameObject)));
       }
-      _groupReference = target;
-      GhostGroup.Begin(player, parts, GhostGroup.Owner.Move, target, -1);
+      _groupReference = reference;
+      GhostGroup.Begin(player, parts, GhostGroup.Owner.Move, reference, -1);
       player.Message(MessageHud.MessageType.TopLeft,
           Localization.instance.Localize("$betterhammer_move_started_group", Sources.Count.ToString(CultureInfo.InvariantCulture)));
     }
@@ -306,7 +306,7 @@ namespace BetterHammer.Structures
       // Taken before Relocate destroys the originals; the remove effect plays here.
       var anchor = pieces[0].transform.position;
       // An undo puts the objects back where they were, so the pose is kept before the move.
-      var sources = pieces.Select(piece => (piece.transform.position, piece.transform.rotation)).ToList();
+      var originalPoses = pieces.Select(piece => (piece.transform.position, piece.transform.rotation)).ToList();
 
       // Done while the sources still exist; afterwards their objects are gone.
       ClearHighlight();
@@ -317,7 +317,7 @@ namespace BetterHammer.Structures
         return;
       }
 
-      UndoHistory.RecordMoved(replacements, sources);
+      UndoHistory.RecordMoved(replacements, originalPoses);
 
       player.m_removeEffects.Create(anchor, Quaternion.identity, null, 1f, -1, player.GetZDOID());
       player.FaceLookDirection();
@@ -506,8 +506,8 @@ namespace BetterHammer.Structures
     private static GameObject Recreate(ZNetView source, Vector3 position, Quaternion rotation)
     {
       var sourceData = source.GetZDO();
-      var prefab = sourceData.GetPrefab();
-      var prefabObject = ZNetScene.instance.GetPrefab(prefab);
+      var prefabHash = sourceData.GetPrefab();
+      var prefabObject = ZNetScene.instance.GetPrefab(prefabHash);
       if (prefabObject == null)
       {
         return null;
@@ -515,11 +515,11 @@ namespace BetterHammer.Structures
 
       // The copy gets a fresh ZDO at the target position. The source keeps its own until it is
       // destroyed, so both exist for a moment.
-      var data = ZDOMan.instance.CreateNewZDO(position, prefab);
+      var data = ZDOMan.instance.CreateNewZDO(position, prefabHash);
       data.Persistent = sourceData.Persistent;
       data.Type = sourceData.Type;
       data.Distant = sourceData.Distant;
-      data.SetPrefab(prefab);
+      data.SetPrefab(prefabHash);
       data.SetRotation(rotation);
 
       CopyData(sourceData.m_uid, data);
