@@ -30,13 +30,13 @@ namespace BetterHammer.BuildMenu
             tags.RemoveAll(id => PieceCategories.IsOwnTag(id)
                 || (PieceCategories.IsSortedTag(list, id) && !PieceCategories.HasPieces(list, table, id)));
 
-            // 1000000 is the modded-pieces tag. AddOwnPieces checks for the same number.
+            // AddOwnPieces checks for the same tag.
             AddIfNeeded(tags, table,
-                tagId: 1000000,
+                tagId: PieceCategories.ModdedTagId,
                 shows: piece => ModdedPieces.IsModded(piece));
 
             AddIfNeeded(tags, table,
-                tagId: 1000001,
+                tagId: PieceCategories.HiddenTagId,
                 shows: piece => HiddenPieces.IsHidden(piece));
 
             // The whole list is put back in the categories' order, so that it doesn't change between
@@ -67,9 +67,9 @@ namespace BetterHammer.BuildMenu
                 if (piece == null) continue;
                 if (!PieceCategories.IsSpecial(piece))
                 {
-                    // Any tag other than 1000000 is taken as the hidden-pieces tag.
-                    if (tagId == 1000000 && !ModdedPieces.IsModded(piece)) continue;
-                    if (tagId != 1000000 && !HiddenPieces.IsHidden(piece)) continue;
+                    // Any tag other than ModdedTagId is taken as the hidden-pieces tag.
+                    if (tagId == PieceCategories.ModdedTagId && !ModdedPieces.IsModded(piece)) continue;
+                    if (tagId != PieceCategories.ModdedTagId && !HiddenPieces.IsHidden(piece)) continue;
                 }
 
                 // Appends to result without clearing it, unlike Filter.

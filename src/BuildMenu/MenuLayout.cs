@@ -21,7 +21,7 @@ internal static class MenuLayout
 		// stays null and the lookup is retried on the next call.
 		if (_bar == null)
 		{
-			_bar = ((Component)ui).transform.Find("bar") as RectTransform;
+			_bar = ui.transform.Find("bar") as RectTransform;
 
 			if (_bar == null)
 			{

@@ -92,12 +92,12 @@ internal static class MenuSections
 		// pieces and for all, by type within a single category
 		if (list is ByUsagePieceList byUsage && list.ShowTags)
 		{
-			if (tagId == 1000000)
+			if (tagId == PieceCategories.ModdedTagId)
 			{
 				return ByMod(pieces);
 			}
 
-			if (tagId == 1000001)
+			if (tagId == PieceCategories.HiddenTagId)
 			{
 				return ByCategory(byUsage, table!, pieces, "hidden");
 			}

@@ -35,7 +35,6 @@ internal sealed class SectionedGrid
   const float HeaderHeight=30f;
   const float SectionSpacing=6f;
   const float ArrowSize=12f;
-  const int CoveringTag=1000001;
 
   private readonly RectTransform _root;
   private readonly RectTransform _pool;
@@ -115,7 +114,7 @@ internal sealed class SectionedGrid
     Rebuild();
   }
 
-  // Vanilla UpdateAvailable, with one container instead of one per section.
+  // Vanilla UpdateAvailable, with one container per section instead of one.
   private void Rebuild()
   {
     _toolbar.Refresh();
@@ -131,15 +130,15 @@ internal sealed class SectionedGrid
 
     _pieces.Clear();
     Dictionary<Piece,BuildUiPieceButton> pooled=new();
-    // On the coverings tag of the category list, hidden pieces are kept so they can be found
+    // On the hidden tag of the category list, hidden pieces are kept so they can be found
     // there.
-    bool coveringTab=Ui.m_pieceLists[Ui.m_currentPieceList] is ByUsagePieceList && Ui.m_currentTagId==CoveringTag;
+    bool hiddenTab=Ui.m_pieceLists[Ui.m_currentPieceList] is ByUsagePieceList && Ui.m_currentTagId==PieceCategories.HiddenTagId;
     bool buildableOnly=MenuState.BuildableOnly;
     foreach(BuildUiPieceButton button in Ui.m_pieceButtons)
     {
       // && binds tighter than ||. Buttons moved under the inactive _setAside are hidden without
       // changing their own active flag.
-      if(!coveringTab && HiddenPieces.IsHidden(button.Piece) || buildableOnly && !Buildable(button.Piece))
+      if(!hiddenTab && HiddenPieces.IsHidden(button.Piece) || buildableOnly && !Buildable(button.Piece))
       {
         button.transform.SetParent(_setAside,false);
         continue;
@@ -150,18 +149,18 @@ internal sealed class SectionedGrid
 
     IPieceList list=Ui.m_pieceLists[Ui.m_currentPieceList];
     List<SectionSpec> specs=MenuSections.Build(list,Ui.m_currentTagId,Ui.m_currentBuildTool,_pieces,CategoriesList());
-    // A single unnamed section is the classic flat grid, header and all.
+    // A single unnamed section is the classic flat grid, with no header.
     bool headers=specs.Count>1||specs.Exists(spec=>spec.KeepEmpty);
     // The list type prefixes every key, so the same spec key in two lists keeps separate collapse
     // state.
-    string source=list.GetType().Name+"/";
+    string keyPrefix=list.GetType().Name+"/";
 
     _used=0;
     Section section=null;
     foreach(SectionSpec spec in specs)
     {
       section=Take();
-      section.Key=source+spec.Key;
+      section.Key=keyPrefix+spec.Key;
       section.TitleText=spec.Title;
       section.Header.SetActive(headers);
       section.FavoriteTag=spec.FavoriteTag;
@@ -318,7 +317,7 @@ internal sealed class SectionedGrid
     ShowCount(Ui.m_showAllTagsButton,Count(list,-1,table));
   }
 
-  // Special pieces are not counted, nor hidden ones outside the coverings tag. -1 is "show all tags".
+  // Special pieces are not counted, nor hidden ones outside the hidden tag. -1 is "show all tags".
   private int Count(IPieceList list,int tagId,PieceTable table)
   {
     // The buffer is shared across calls and cleared afterwards so it keeps no pieces between
@@ -327,7 +326,7 @@ internal sealed class SectionedGrid
     list.GetAvailablePiecesWithTag(tagId,table,_counted);
     int count=0;
     foreach(Piece piece in _counted)
-      if(piece!=null && !PieceCategories.IsSpecial(piece) && (tagId==CoveringTag || !HiddenPieces.IsHidden(piece))) count++;
+      if(piece!=null && !PieceCategories.IsSpecial(piece) && (tagId==PieceCategories.HiddenTagId || !HiddenPieces.IsHidden(piece))) count++;
     _counted.Clear();
     return count;
   }
@@ -355,9 +354,9 @@ internal sealed class SectionedGrid
     string term=SearchTerm();
     if(term.Length>0)
     {
-      HashSet<string> hidden=SearchCollapsed(term);
+      HashSet<string> collapsed=SearchCollapsed(term);
       // Clicking the same header again under the same term undoes the collapse.
-      if(!hidden.Remove(section.Key)) hidden.Add(section.Key);
+      if(!collapsed.Remove(section.Key)) collapsed.Add(section.Key);
     }
     else MenuState.SetCollapsed(section.Key,!MenuState.IsCollapsed(section.Key));
     Refresh();
@@ -400,7 +399,7 @@ internal sealed class SectionedGrid
     foreach(BuildUiPieceButton button in _extras) if(button.Piece!=null && button.Piece.gameObject.name==pieceName) button.RefreshFavorite();
   }
 
-  // Vanilla row selection ignores the sections, so each grid is built rows of its own.
+  // Vanilla row selection ignores the sections, so each section's grid gets rows of its own.
   internal void ConfigureNavigation(Selectable left)
   {
     // Layout is forced first so Columns reads the grid's real width, not last frame's.
@@ -449,14 +448,14 @@ internal sealed class SectionedGrid
 
   private static int Columns(Section section)
   {
-    GridLayoutGroup grid=section.Layout;
-    if(grid.constraint==GridLayoutGroup.Constraint.FixedColumnCount) return Mathf.Max(1,grid.constraintCount);
+    GridLayoutGroup layout=section.Layout;
+    if(layout.constraint==GridLayoutGroup.Constraint.FixedColumnCount) return Mathf.Max(1,layout.constraintCount);
     // Vanilla always uses columns; the fallback keeps up/down sensible for other constraints.
-    float width=section.Grid.rect.width-grid.padding.horizontal;
+    float width=section.Grid.rect.width-layout.padding.horizontal;
     // Width 300, cell 64, spacing 4: (300+4+0.01)/68 = 4.47, so 4 columns. Adding one spacing
     // covers the last column, which has none after it, and the 0.01 absorbs float error when they
     // fit exactly.
-    return Mathf.Max(1,Mathf.FloorToInt((width+grid.spacing.x+0.01f)/(grid.cellSize.x+grid.spacing.x)));
+    return Mathf.Max(1,Mathf.FloorToInt((width+layout.spacing.x+0.01f)/(layout.cellSize.x+layout.spacing.x)));
   }
 
   private Section Take()
@@ -475,12 +474,12 @@ internal sealed class SectionedGrid
     Section section=new();
     section.Root=new GameObject("Section",typeof(RectTransform),typeof(VerticalLayoutGroup));
     section.Root.transform.SetParent(_root,false);
-    VerticalLayoutGroup root=section.Root.GetComponent<VerticalLayoutGroup>();
-    root.spacing=4;
-    root.childControlWidth=true;
-    root.childControlHeight=true;
-    root.childForceExpandWidth=true;
-    root.childForceExpandHeight=false;
+    VerticalLayoutGroup rootLayout=section.Root.GetComponent<VerticalLayoutGroup>();
+    rootLayout.spacing=4;
+    rootLayout.childControlWidth=true;
+    rootLayout.childControlHeight=true;
+    rootLayout.childForceExpandWidth=true;
+    rootLayout.childForceExpandHeight=false;
 
     CreateHeader(section);
 
