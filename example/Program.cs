@@ -10,9 +10,9 @@ internal static class Program
 {
     private static void Main(string[] args)
     {
-        var config = Array.IndexOf(args, "--config");
-        Paths.ConfigPath = Path.GetFullPath(config >= 0 ? args[config + 1] : "config");
-        var script = Array.Find(args, arg => arg != "--config" && (config < 0 || arg != args[config + 1]));
+        var configIndex = Array.IndexOf(args, "--config");
+        Paths.ConfigPath = Path.GetFullPath(configIndex >= 0 ? args[configIndex + 1] : "config");
+        var script = Array.Find(args, arg => arg != "--config" && (configIndex < 0 || arg != args[configIndex + 1]));
 
         var game = GameHost.Start();
         var manager = new GameObject("BepInEx_Manager");

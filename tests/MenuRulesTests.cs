@@ -65,16 +65,16 @@ menu show
 
         private static Piece Piece(GameObject holder, string name, params string[] materials)
         {
-            var piece = new GameObject(name);
-            piece.transform.SetParent(holder.transform, false);
-            var result = piece.AddComponent<Piece>();
-            result.m_resources = materials.Select(material =>
+            var go = new GameObject(name);
+            go.transform.SetParent(holder.transform, false);
+            var piece = go.AddComponent<Piece>();
+            piece.m_resources = materials.Select(material =>
             {
                 var item = new GameObject(material);
                 item.transform.SetParent(holder.transform, false);
                 return new Piece.Requirement { m_resItem = item.AddComponent<ItemDrop>() };
             }).ToArray();
-            return result;
+            return piece;
         }
     }
 }
